@@ -165,6 +165,16 @@ namespace PSX.NET.MSFS.Client
         
         public void SetParkingBrake(Shared.ParkingBrakeModel parkingBrakeModel)
         {
+            if (!Connected) return;
+
+            ParkingBrakeOutput parkingBrakeOutput = new ParkingBrakeOutput()
+            {
+                ParkingBrakeSet = parkingBrakeModel.ParkingBrake ? 1 : 0
+            };
+            lock (simConnectLock)
+            {
+                simConnect.SetDataOnSimObject(DataDefinitions.ParkingBrakeOutput, 0, 0, parkingBrakeOutput);
+            }
         }
         
         public void SetSimControl(Shared.SimControlModel simModel)
@@ -270,7 +280,7 @@ namespace PSX.NET.MSFS.Client
         public void SetTransponder(Shared.TransponderModel transponderModel)
         {
             if (!Connected) return;
-            SetTransponderCode((ushort)transponderModel.Code);
+            SetTransponderCode((ushort)GetBcd((uint)transponderModel.Code));
             // Ident is sent only on the rising edge, so a held ident button produces a single
             // write rather than one per update.
             if (transponderModel.Ident && !identHistory)
@@ -324,7 +334,7 @@ namespace PSX.NET.MSFS.Client
 
             var initialPosition = new SIMCONNECT_DATA_INITPOSITION();
 
-            initialPosition.Altitude = psxFlightModel.AltitudeM / 3.28084;
+            initialPosition.Altitude = psxFlightModel.AltitudeM * 3.28084;
             initialPosition.Latitude = psxFlightModel.LatitudeDeg;
             initialPosition.Longitude = psxFlightModel.LongitudeDeg;
             initialPosition.Pitch = psxFlightModel.PitchDeg;
@@ -512,7 +522,7 @@ namespace PSX.NET.MSFS.Client
 
                 simConnect.OnRecvOpen += new SimConnect.RecvOpenEventHandler(SimConnect_OnRecvOpen);
                 simConnect.OnRecvQuit += new SimConnect.RecvQuitEventHandler(SimConnect_OnRecvQuit);
-                if (simObjectRouterMode != SimObjectRouterMode.Off)
+                if (simObjectRouterMode != SimObjectRouterMode.Disabled)
                 {
                     simConnect.OnRecvEventObjectAddremove += new SimConnect.RecvEventObjectAddremoveEventHandler(SimConnect_OnRecvEventObjectAddRemove);
                 }

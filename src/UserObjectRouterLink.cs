@@ -183,6 +183,10 @@ namespace PSX.NET.MSFS.Client
                                 var gear = subscriberSocket.Deserialise<GearModel>();
                                 msfsLink.SetGear(gear);
                                 break;
+                            case "FlapModel":
+                                var flap = subscriberSocket.Deserialise<FlapModel>();
+                                msfsLink.SetFlap(flap);
+                                break;
                             case "SimControlModel":
                                 var simControl = subscriberSocket.Deserialise<SimControlModel>();
                                 msfsLink.SetSimControl(simControl);
