@@ -10,8 +10,8 @@ using System.Threading.Tasks;
 namespace PSX.NET.MSFS.Client
 {
     /// <summary>
-    /// Links this client to the sim object router. It runs one worker task, publish or subscribe,
-    /// chosen by the settings mode, and a one second heartbeat.
+    /// Links this client to the sim object router. It publishes in both active modes, subscribes in
+    /// subscribe mode, and sends a one second heartbeat.
     /// </summary>
     internal class SimObjectRouterLink
     {
@@ -82,8 +82,8 @@ namespace PSX.NET.MSFS.Client
             var simobjectPubAddress = "tcp://" + settings.SimObjectRouterIP + ":10771";
             var simobjectSubAddress = "tcp://" + settings.SimObjectRouterIP + ":10770";
             
-            // The timer starts in both active modes. In subscribe mode it still feeds the pub
-            // queue, but no task here drains that queue.
+            // The timer starts in both active modes, and the publisher below sends its heartbeats
+            // in both.
             heartbeatTimer.Elapsed += Heartbeat_Event;
             heartbeatTimer.Interval = 1000;
             heartbeatTimer.Enabled = true;
@@ -91,15 +91,12 @@ namespace PSX.NET.MSFS.Client
             // Both worker lambdas read cancelTokenSource when they run, so it must be set before
             // either task starts.
             cancelTokenSource = new CancellationTokenSource();
-            if (settings.SimObjectRouterMode == SimObjectRouterMode.Publish)
+            taskSimObjectRouterPub = new Task(() =>
             {
-                taskSimObjectRouterPub = new Task(() =>
-                {
-                    TaskSimObjectRouterPub(cancelTokenSource.Token, simObjectRouterPubQueue, simobjectPubAddress);
-                }, TaskCreationOptions.LongRunning);
+                TaskSimObjectRouterPub(cancelTokenSource.Token, simObjectRouterPubQueue, simobjectPubAddress);
+            }, TaskCreationOptions.LongRunning);
 
-                taskSimObjectRouterPub.Start();
-            }
+            taskSimObjectRouterPub.Start();
 
             if (settings.SimObjectRouterMode == SimObjectRouterMode.Subscribe)
             {

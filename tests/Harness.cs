@@ -92,6 +92,15 @@ namespace PSX.NET.MSFS.Client.Tests
             Assert.True(arrived(), typeof(T).Name + " did not have its effect");
         }
 
+        public static bool WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         /// <summary>
         /// The first model of type T that matches, read off a router's publish port within the
         /// time given; default where none comes.
