@@ -5,7 +5,8 @@ namespace PSX.NET.MSFS.Client
     /// </summary>
     public enum DataDefinitions
     {
-        InitialPosition,
+        // Starts at 1, clear of the id 0 that MsfsLink's flight model client data definition takes.
+        InitialPosition = 1,
         ReceiveDataFromMSFS,
         BatteryOutput,
         ParkingBrakeOutput,

@@ -69,7 +69,7 @@ namespace PSX.NET.MSFS.Client.Tests
             return msfsLink.simConnect.Sent.Where(call => call.Name == name && call.Ids.Contains(id)).Select(call => call.Data).ToList();
         }
 
-        public static List<uint> Events(this MsfsLink msfsLink, Events clientEvent)
+        public static List<uint> Transmitted(this MsfsLink msfsLink, Events clientEvent)
         {
             return msfsLink.Sent(nameof(SimConnect.TransmitClientEvent), clientEvent).Cast<uint>().ToList();
         }

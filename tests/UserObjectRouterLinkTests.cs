@@ -45,38 +45,38 @@ namespace PSX.NET.MSFS.Client.Tests
         public void TimeModelSetsZuluTimeWithTheOffsetAndIsHeldWhileHoldVisTime()
         {
             SendUntil(new TimeModel { ZuluYear = 2026, ZuluDay = 100, ZuluHours = 22, ZuluMinutes = 30, ZuluSeconds = 15 },
-                () => msfsLink.Events(Events.ZULU_HOURS_SET).Contains(22u));
-            Assert.Equal(2026u, msfsLink.Events(Events.ZULU_YEAR_SET).Last());
-            Assert.Equal(100u, msfsLink.Events(Events.ZULU_DAY_SET).Last());
-            Assert.Equal(30u, msfsLink.Events(Events.ZULU_MINUTES_SET).Last());
-            Assert.Empty(msfsLink.Events(Events.CLOCK_SECONDS_ZERO));
+                () => msfsLink.Transmitted(Events.ZULU_HOURS_SET).Contains(22u));
+            Assert.Equal(2026u, msfsLink.Transmitted(Events.ZULU_YEAR_SET).Last());
+            Assert.Equal(100u, msfsLink.Transmitted(Events.ZULU_DAY_SET).Last());
+            Assert.Equal(30u, msfsLink.Transmitted(Events.ZULU_MINUTES_SET).Last());
+            Assert.Empty(msfsLink.Transmitted(Events.CLOCK_SECONDS_ZERO));
 
             // A new offset resends the last time at once: 22 + 3 wraps to 1.
             SendUntil(new SimControlModel { TimeOffsetChanged = true, TimeOffset = 3 },
-                () => msfsLink.Events(Events.ZULU_HOURS_SET).Contains(1u));
+                () => msfsLink.Transmitted(Events.ZULU_HOURS_SET).Contains(1u));
 
             // The hold takes effect after the offset's resend, which tells that it arrived.
-            var hoursSent = msfsLink.Events(Events.ZULU_HOURS_SET).Count;
+            var hoursSent = msfsLink.Transmitted(Events.ZULU_HOURS_SET).Count;
             SendUntil(new SimControlModel { TimeOffsetChanged = true, TimeOffset = 3, HoldVisTime = true },
-                () => msfsLink.Events(Events.ZULU_HOURS_SET).Count > hoursSent);
+                () => msfsLink.Transmitted(Events.ZULU_HOURS_SET).Count > hoursSent);
             SendUntil(new TimeModel { ZuluYear = 2027, ZuluDay = 5, ZuluHours = 5, ZuluMinutes = 45, ZuluSeconds = 0 },
-                () => msfsLink.Events(Events.CLOCK_SECONDS_ZERO).Any());
-            Assert.Equal(1u, msfsLink.Events(Events.ZULU_HOURS_SET).Last());
-            Assert.Equal(30u, msfsLink.Events(Events.ZULU_MINUTES_SET).Last());
-            Assert.DoesNotContain(2027u, msfsLink.Events(Events.ZULU_YEAR_SET));
+                () => msfsLink.Transmitted(Events.CLOCK_SECONDS_ZERO).Any());
+            Assert.Equal(1u, msfsLink.Transmitted(Events.ZULU_HOURS_SET).Last());
+            Assert.Equal(30u, msfsLink.Transmitted(Events.ZULU_MINUTES_SET).Last());
+            Assert.DoesNotContain(2027u, msfsLink.Transmitted(Events.ZULU_YEAR_SET));
         }
 
         [Fact]
         public void TransponderModelSendsTheCodeAsBcdIdentOnItsRisingEdgeAndTheModeByte()
         {
             SendUntil(new TransponderModel { Code = 7700, Ident = true, On = true },
-                () => msfsLink.Events(Events.XPNDR_SET).Count >= 2);
-            Assert.Equal(0x7700u, msfsLink.Events(Events.XPNDR_SET).Last());
+                () => msfsLink.Transmitted(Events.XPNDR_SET).Count >= 2);
+            Assert.Equal(0x7700u, msfsLink.Transmitted(Events.XPNDR_SET).Last());
             Assert.Equal((byte)1, Assert.Single(msfsLink.Sent("SetClientData", DataDefinitions.SquawkboxTransponderIdent)));
             Assert.Equal((byte)0, msfsLink.Sent("SetClientData", DataDefinitions.SquawkboxTransponderMode).Last());
 
             SendUntil(new TransponderModel { Code = 1200, Ident = false, On = false },
-                () => msfsLink.Events(Events.XPNDR_SET).Last() == 0x1200u);
+                () => msfsLink.Transmitted(Events.XPNDR_SET).Last() == 0x1200u);
             Assert.Equal((byte)1, msfsLink.Sent("SetClientData", DataDefinitions.SquawkboxTransponderMode).Last());
 
             SendUntil(new TransponderModel { Code = 1200, Ident = true, On = false },
@@ -87,9 +87,9 @@ namespace PSX.NET.MSFS.Client.Tests
         public void RadioBatteryParkingBrakeGearAndFlapModelsReachTheSim()
         {
             SendUntil(new RadioModel { ActiveFreqVhfLBcd16 = 0x1850, ActiveFreqVhfRBcd16 = 0x2175 },
-                () => msfsLink.Events(Events.COM2_RADIO_SET).Any());
-            Assert.Equal(0x1850u, msfsLink.Events(Events.COM_RADIO_SET).Last());
-            Assert.Equal(0x2175u, msfsLink.Events(Events.COM2_RADIO_SET).Last());
+                () => msfsLink.Transmitted(Events.COM2_RADIO_SET).Any());
+            Assert.Equal(0x1850u, msfsLink.Transmitted(Events.COM_RADIO_SET).Last());
+            Assert.Equal(0x2175u, msfsLink.Transmitted(Events.COM2_RADIO_SET).Last());
 
             SendUntil(new BatteryModel { Voltage = 28 },
                 () => msfsLink.Sent("SetDataOnSimObject", DataDefinitions.BatteryOutput).Any());
