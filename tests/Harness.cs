@@ -84,12 +84,12 @@ namespace PSX.NET.MSFS.Client.Tests
         /// </summary>
         public static void SendUntil<T>(PublisherSocket router, T model, Func<bool> arrived)
         {
-            for (var i = 0; i < 50 && !arrived(); i++)
+            Assert.True(WaitUntil(() =>
             {
+                if (arrived()) return true;
                 router.Serialise<T>(model);
-                Thread.Sleep(100);
-            }
-            Assert.True(arrived(), typeof(T).Name + " did not have its effect");
+                return false;
+            }), typeof(T).Name + " did not have its effect");
         }
 
         public static bool WaitUntil(Func<bool> condition)
