@@ -53,7 +53,16 @@ namespace PSX.NET.MSFS.Client
 
                 XMLSettings.Save(settings, "PSX.NET.MSFS.Client", settingsLocation);
             }
-            catch { }
+            catch
+            {
+                // A settings file that can't be read leaves the defaults in use; one that was read
+                // but can't be written keeps its values.
+                if (settings == null)
+                {
+                    settings = new Settings();
+                    settings.SetDefaults();
+                }
+            }
 
             
             // One queue is shared by the sim link, which fills it, and the sim object link, which

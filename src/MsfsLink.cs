@@ -320,17 +320,18 @@ namespace PSX.NET.MSFS.Client
             // Comma-separated record for the sim-side module: flight flag, altitude, model offset,
             // pitch, bank, heading, lat, lon, speed flag, four smoothed rates, ground speed, two
             // smoothed axis speeds, ground altitude, two visual offsets. Field order is the
-            // contract with the reader of this buffer.
-            var flightModelIpc = new String256 { Value = $"{(psxFlightModel.Flight ? 1 : 0)},{psxFlightModel.AltitudeM},{psxFlightModel.AltitudeModelOffsetM}" };
-            flightModelIpc.Value += $",{psxFlightModel.PitchDeg},{psxFlightModel.BankDeg},{psxFlightModel.HeadingDeg}";
-            flightModelIpc.Value += $",{psxFlightModel.LatitudeDeg},{psxFlightModel.LongitudeDeg}";
+            // contract with the reader of this buffer. Numbers are written in the invariant culture,
+            // so a decimal comma can't split a field.
+            var flightModelIpc = new String256 { Value = FormattableString.Invariant($"{(psxFlightModel.Flight ? 1 : 0)},{psxFlightModel.AltitudeM},{psxFlightModel.AltitudeModelOffsetM}") };
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.PitchDeg},{psxFlightModel.BankDeg},{psxFlightModel.HeadingDeg}");
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.LatitudeDeg},{psxFlightModel.LongitudeDeg}");
             flightModelIpc.Value += $",{(psxFlightModel.UseSpeeds ? 1 : 0)}";
-            flightModelIpc.Value += $",{psxFlightModel.AltitudeMSecSmoothed},{psxFlightModel.HeadingDegSecSmoothed},{psxFlightModel.PitchDegSecSmoothed}";
-            flightModelIpc.Value += $",{psxFlightModel.BankDegSecSmoothed},{lateralVelocityX},{psxFlightModel.LatitudeMSecSmoothed},{psxFlightModel.LongitudeMSecSmoothed}";
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.AltitudeMSecSmoothed},{psxFlightModel.HeadingDegSecSmoothed},{psxFlightModel.PitchDegSecSmoothed}");
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.BankDegSecSmoothed},{lateralVelocityX},{psxFlightModel.LatitudeMSecSmoothed},{psxFlightModel.LongitudeMSecSmoothed}");
             // dataFromMSFS is filled by the once-per-second data request; until the first reply
             // arrives it holds default values.
-            flightModelIpc.Value += $",{dataFromMSFS.groundAltitudeMeters}";
-            flightModelIpc.Value += $",{psxFlightModel.VisualsHeadingOffset},{psxFlightModel.VisualsPitchOffset}";
+            flightModelIpc.Value += FormattableString.Invariant($",{dataFromMSFS.groundAltitudeMeters}");
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.VisualsHeadingOffset},{psxFlightModel.VisualsPitchOffset}");
 
             var initialPosition = new SIMCONNECT_DATA_INITPOSITION();
 
@@ -516,6 +517,8 @@ namespace PSX.NET.MSFS.Client
 
 			try
 			{
+				// A reconnect closes the previous connection first.
+				simConnect?.Dispose();
 				// Connected becomes true only when the open message arrives through
 				// ReceiveMessage, not when the constructor returns.
 				simConnect = new SimConnect("Managed Data Request", simConnectHWnd, WM_USER_SIMCONNECT, null, 0);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Microsoft.FlightSimulator.SimConnect;
 using PSX.NET.MSFS.Shared;
 using Xunit;
@@ -31,7 +32,16 @@ namespace PSX.NET.MSFS.Client.Tests
                 Flight = true, AltitudeM = 1000, HeadingDeg = 90, LatitudeDeg = 51.5, LongitudeDeg = -0.25,
                 LatitudeMSecSmoothed = 3, LongitudeMSecSmoothed = 4, LongitudinalMSec = 100
             };
-            SendUntil(flight, () => msfsLink.Sent("SetClientData", ClientData.UserObjectLink).Count >= 2);
+            // A culture with a decimal comma must not change the record's fields.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                SendUntil(flight, () => msfsLink.Sent("SetClientData", ClientData.UserObjectLink).Count >= 2);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             var position = (SIMCONNECT_DATA_INITPOSITION)Assert.Single(msfsLink.Sent("SetDataOnSimObject", DataDefinitions.InitialPosition));
             Assert.Equal(3280.84, position.Altitude, 6);

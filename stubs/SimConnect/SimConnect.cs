@@ -66,7 +66,7 @@ namespace Microsoft.FlightSimulator.SimConnect
     /// </summary>
     public record SimCall(string Name, object Data, params Enum[] Ids);
 
-    public class SimConnect
+    public class SimConnect : IDisposable
     {
         public const uint SIMCONNECT_UNUSED = 0xFFFFFFFF;
 
@@ -102,6 +102,14 @@ namespace Microsoft.FlightSimulator.SimConnect
         public void QueueMessage(SIMCONNECT_RECV message)
         {
             messages.Enqueue(message);
+        }
+
+        /// <summary>
+        /// Closes the connection: messages not yet received are dropped.
+        /// </summary>
+        public void Dispose()
+        {
+            messages.Clear();
         }
 
         public void ReceiveMessage()
