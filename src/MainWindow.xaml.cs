@@ -140,9 +140,9 @@ namespace PSX.NET.MSFS.Client
             {
                 switch (msg)
                 {
-                    // Window message id 1026 triggers the sim message pump. It must match the id
-                    // the sim link uses when it connects.
-                    case 1026:
+                    // The window message that the sim link connects with triggers the sim message
+                    // pump.
+                    case MsfsLink.WM_USER_SIMCONNECT:
                         msfsLink.MsfsReceiveMessage();
                         handled = true;
                         break;

@@ -10,7 +10,7 @@ namespace PSX.NET.MSFS.Client
     class MsfsLink
     {
         // User-defined win32 event
-        private const int WM_USER_SIMCONNECT = 0x0402;
+        internal const int WM_USER_SIMCONNECT = 0x0402;
 
         private object simConnectLock = new object(); 
 
