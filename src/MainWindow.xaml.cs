@@ -84,7 +84,7 @@ namespace PSX.NET.MSFS.Client
             win.AddHook(WndProc);
 
             msfsLink.Connect(handle, settings.SimObjectRouterMode);
-            msfsLink.cameraZoom = (float)Convert.ToDouble(settings.ZoomPercent);
+            msfsLink.cameraZoom = settings.ZoomPercent;
             msfsLink.setZoom = settings.SetZoom;
 
             userObjectRouterLink.Start(settings);

@@ -130,7 +130,7 @@ namespace PSX.NET.MSFS.Client
                 0,
                 (index == 1) ? (active ? Events.COM_RADIO_SET : Events.COM_STBY_RADIO_SET)
                 : (active ? Events.COM2_RADIO_SET : Events.COM2_STBY_RADIO_SET),
-                (uint)frequency,
+                frequency,
                 GroupId.NONE,
                 SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
         }
@@ -151,13 +151,13 @@ namespace PSX.NET.MSFS.Client
         /// </summary>
         private uint GetBcd(uint num)
         {
-            var bcd = (uint)0;
+            uint bcd = 0;
             var shift = 0;
             while (num > 0)
             {
-                int mod = (int)(num % 10);
-                bcd += unchecked((uint)mod << shift);
-                num = (uint)(num / 10);
+                uint mod = num % 10;
+                bcd += mod << shift;
+                num = num / 10;
                 shift += 4;
             }
             return bcd;
