@@ -534,8 +534,8 @@ namespace PSX.NET.MSFS.Client
 
                 simConnect.MapClientDataNameToID(CLIENT_DATA_NAME_COMMAND, ClientData.UserObjectLink);
                 // One 256-byte area holds the flight model string; its size must match String256.
-                simConnect.CreateClientData(ClientData.UserObjectLink, MESSAGE_SIZE * 1, 0);
-                simConnect.AddToClientDataDefinition(ClientDataDefinitionID.FlightModel, 0, MESSAGE_SIZE * 1, 0, 0);
+                simConnect.CreateClientData(ClientData.UserObjectLink, MESSAGE_SIZE, 0);
+                simConnect.AddToClientDataDefinition(ClientDataDefinitionID.FlightModel, 0, MESSAGE_SIZE, 0, 0);
 
                 simConnect.AddToDataDefinition(DataDefinitions.InitialPosition, "Initial Position", "", SIMCONNECT_DATATYPE.INITPOSITION, 0.0f, SimConnect.SIMCONNECT_UNUSED);
                 ReceiveDataFromMSFS.AddToSimConnect(simConnect, DataDefinitions.ReceiveDataFromMSFS);
@@ -707,8 +707,7 @@ namespace PSX.NET.MSFS.Client
                     }
                     break;
                 case (uint)DataDefinitions.ReceiveDataFromMSFS:
-                    ReceiveDataFromMSFS dataMSFS = (ReceiveDataFromMSFS)((Object[])data.dwData)[0];
-                    this.dataFromMSFS = dataMSFS;
+                    this.dataFromMSFS = (ReceiveDataFromMSFS)((Object[])data.dwData)[0];
                     break;
                 default:
                     break;

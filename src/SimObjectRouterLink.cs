@@ -157,7 +157,7 @@ namespace PSX.NET.MSFS.Client
                             msfsLink.SetSimObjectWasmDelete(new SimObjectWasmDelete { AtcID = simObjectDelete.Callsign });
                             // A delete for an unknown callsign leaves the cache unchanged. The sim
                             // delete is still sent.
-                            this.cachedSimObjectUpdateModels.Remove(simObjectDelete.Callsign, out var removedValue);
+                            this.cachedSimObjectUpdateModels.Remove(simObjectDelete.Callsign, out _);
                             break;
                         default:
                             // dump it

@@ -112,12 +112,10 @@ namespace PSX.NET.MSFS.Client
                         switch(typeName)
                         {
                             case "GroundModel":
-                                var ground = (GroundModel)item;
-                                publisherSocket.Serialise<GroundModel>(ground);
+                                publisherSocket.Serialise<GroundModel>(item);
                                 break;
                             case "WeatherModel":
-                                var weather = (WeatherModel)item;
-                                publisherSocket.Serialise<WeatherModel>(weather);
+                                publisherSocket.Serialise<WeatherModel>(item);
                                 break;
                             default:
                                 break;
