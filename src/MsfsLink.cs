@@ -263,7 +263,7 @@ namespace PSX.NET.MSFS.Client
         {
             if (!Connected) return;
 
-            BatteryOutput bO = new BatteryOutput()
+            BatteryOutput batteryOutput = new BatteryOutput()
             {
                 Voltage = batteryModel.Voltage,
                 BatteryOn = 1  // Manages battery power.
@@ -273,7 +273,7 @@ namespace PSX.NET.MSFS.Client
             //Send to Sim
             lock (simConnectLock)
             {
-                simConnect.SetDataOnSimObject(DataDefinitions.BatteryOutput, 0, 0, bO);
+                simConnect.SetDataOnSimObject(DataDefinitions.BatteryOutput, 0, 0, batteryOutput);
             }
         }
 
@@ -315,7 +315,7 @@ namespace PSX.NET.MSFS.Client
             }
             // Horizontal ground speed from the two smoothed axis speeds; e.g. 3 and 4 m/s give 5
             // m/s.
-            var lateralVelocityX = Math.Sqrt(psxFlightModel.LatitudeMSecSmoothed * psxFlightModel.LatitudeMSecSmoothed + psxFlightModel.LongitudeMSecSmoothed * psxFlightModel.LongitudeMSecSmoothed);
+            var groundSpeedMSec = Math.Sqrt(psxFlightModel.LatitudeMSecSmoothed * psxFlightModel.LatitudeMSecSmoothed + psxFlightModel.LongitudeMSecSmoothed * psxFlightModel.LongitudeMSecSmoothed);
 
             // Comma-separated record for the sim-side module: flight flag, altitude, model offset,
             // pitch, bank, heading, lat, lon, speed flag, four smoothed rates, ground speed, two
@@ -327,7 +327,7 @@ namespace PSX.NET.MSFS.Client
             flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.LatitudeDeg},{psxFlightModel.LongitudeDeg}");
             flightModelIpc.Value += $",{(psxFlightModel.UseSpeeds ? 1 : 0)}";
             flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.AltitudeMSecSmoothed},{psxFlightModel.HeadingDegSecSmoothed},{psxFlightModel.PitchDegSecSmoothed}");
-            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.BankDegSecSmoothed},{lateralVelocityX},{psxFlightModel.LatitudeMSecSmoothed},{psxFlightModel.LongitudeMSecSmoothed}");
+            flightModelIpc.Value += FormattableString.Invariant($",{psxFlightModel.BankDegSecSmoothed},{groundSpeedMSec},{psxFlightModel.LatitudeMSecSmoothed},{psxFlightModel.LongitudeMSecSmoothed}");
             // dataFromMSFS is filled by the once-per-second data request; until the first reply
             // arrives it holds default values.
             flightModelIpc.Value += FormattableString.Invariant($",{dataFromMSFS.groundAltitudeMeters}");
